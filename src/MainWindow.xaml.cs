@@ -192,8 +192,9 @@ public partial class MainWindow : Window
         finally
         {
             _isBusy = false;
-            // Start and Stop are not re-enabled here; the next StatusChanged event sets them from
-            // the listening state.
+            // A status raised while busy left Start and Stop disabled, and a failed start raises
+            // none after it, so they are set from the listening state now.
+            ApplyListeningState(_controller.Status);
             SaveButton.IsEnabled = true;
         }
     }
@@ -207,11 +208,16 @@ public partial class MainWindow : Window
             LatestPhraseText.Text = status.LatestRecognizedPhrase;
             ForegroundAppText.Text = status.CurrentForegroundApp;
             LastActionText.Text = status.LastExecutedAction;
-            // Start stays disabled while a start is in progress, which is judged from the status
-            // text beginning with "Starting".
-            StartButton.IsEnabled = !_isBusy && !status.IsListening && !status.ListeningStatus.StartsWith("Starting", StringComparison.OrdinalIgnoreCase);
-            StopButton.IsEnabled = !_isBusy && status.IsListening;
+            ApplyListeningState(status);
         });
+    }
+
+    private void ApplyListeningState(RuntimeStatus status)
+    {
+        // Start stays disabled while a start is in progress, which is judged from the status
+        // text beginning with "Starting".
+        StartButton.IsEnabled = !_isBusy && !status.IsListening && !status.ListeningStatus.StartsWith("Starting", StringComparison.OrdinalIgnoreCase);
+        StopButton.IsEnabled = !_isBusy && status.IsListening;
     }
 
     private void Controller_ErrorOccurred(object? sender, string error)
@@ -246,6 +252,7 @@ public partial class MainWindow : Window
     [
         new(UnknownAppFallback.Disabled, "Disabled"),
         new(UnknownAppFallback.UiAutomationOnly, "Find a recognised button only"),
-        new(UnknownAppFallback.UiAutomationThenEnter, "Find a button, then fallback to Enter")
+        new(UnknownAppFallback.UiAutomationThenEnter, "Find a button, then fallback to Enter"),
+        new(UnknownAppFallback.Enter, "Press Enter")
     ];
 }

@@ -2,6 +2,15 @@ using UniversalVoiceCommand.Models;
 
 namespace UniversalVoiceCommand.Services;
 
+public interface IActionExecutor
+{
+    Task<ActionExecutionResult> ExecuteAsync(
+        ResolvedAction action,
+        ForegroundWindowInfo targetWindow,
+        AppConfig config,
+        CancellationToken cancellationToken);
+}
+
 /// <summary>
 /// Carries out a resolved action against the window that was in front when the phrase was
 /// recognised.
