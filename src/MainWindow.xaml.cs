@@ -75,6 +75,13 @@ public partial class MainWindow : Window
 
     private async Task SaveSettingsAsync()
     {
+        // Ctrl+S during a start or stop is ignored like the disabled Save button, before
+        // TryBuildConfig edits the live config.
+        if (_isBusy)
+        {
+            return;
+        }
+
         if (!TryBuildConfig(out var config, out var error))
         {
             System.Windows.MessageBox.Show(error, "Check settings", MessageBoxButton.OK, MessageBoxImage.Warning);
