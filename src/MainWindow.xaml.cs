@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         config.DebounceMs = debounce;
         config.SelectedMicrophoneName = (MicrophoneComboBox.SelectedItem as MicrophoneInfo)?.Name;
         // With nothing selected, the option at index 1, UiAutomationOnly, is used.
-        config.UnknownAppFallback = (UnknownAppFallback)(UnknownFallbackComboBox.SelectedItem as FallbackOption ?? FallbackOptions[1]).Value;
+        config.UnknownAppFallback = (UnknownFallbackComboBox.SelectedItem as FallbackOption ?? FallbackOptions[1]).Value;
         config.DryRun = DryRunCheckBox.IsChecked == true;
         config.StartWithWindows = StartWithWindowsCheckBox.IsChecked == true;
         config.Safety.AllowFallbackEnter = AllowFallbackEnterCheckBox.IsChecked == true;
