@@ -17,10 +17,10 @@ public interface IActionExecutor
 /// </summary>
 public sealed class ActionExecutor : IActionExecutor
 {
-    private IKeyboardSender _keyboardSender;
-    private IUiAutomationInvoker _uiAutomationInvoker;
-    private IForegroundWindowNative _windowNative;
-    private ICodexDictationController _codexDictationController;
+    private readonly IKeyboardSender _keyboardSender;
+    private readonly IUiAutomationInvoker _uiAutomationInvoker;
+    private readonly IForegroundWindowNative _windowNative;
+    private readonly ICodexDictationController _codexDictationController;
 
     public ActionExecutor(
         IKeyboardSender keyboardSender,
