@@ -9,12 +9,12 @@ using UniversalVoiceCommand.Services;
 
 namespace UniversalVoiceCommand;
 
+/// <summary>
+/// Window over a shared controller. Status and error events may arrive off the UI thread, so
+/// handlers marshal through the Dispatcher before touching controls.
+/// </summary>
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Window over a shared controller. Status and error events may arrive off the UI thread, so
-    /// handlers marshal through the Dispatcher before touching controls.
-    /// </summary>
     private readonly UniversalVoiceCommandController _controller;
     private bool _isBusy;
 
